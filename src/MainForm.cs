@@ -10,6 +10,7 @@ namespace Updater
 		public double percent;
 		public static MainForm instance;
 		private IContainer components;
+		private System.Windows.Forms.Timer timer;
 		
 		public MainForm()
 		{
@@ -49,7 +50,14 @@ namespace Updater
 		
 		private void InitializeComponent()
 		{
+			this.components = new System.ComponentModel.Container();
+			this.timer = new System.Windows.Forms.Timer(this.components);
 			this.SuspendLayout();
+			this.timer.Enabled = true;
+			this.timer.Interval = 100;
+			this.timer.Tick += delegate {
+				this.Invalidate();
+			};
 			this.AutoScaleDimensions = new System.Drawing.SizeF(6F, 13F);
 			this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
 			this.BackColor = System.Drawing.Color.Black;
