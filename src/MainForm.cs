@@ -26,17 +26,17 @@ namespace Updater
 		protected override void OnPaint(PaintEventArgs e)
 		{
 			base.OnPaint (e);
-			var font = new Font (FontFamily.GenericSansSerif, 10);
+			using var font = new Font (FontFamily.GenericSansSerif, 10);
 			var graph = e.Graphics;
 			var percent_str = Math.Round (percent * 100).ToString () + "%";
-			var percent_size = e.Graphics.MeasureString (percent_str, this.Font);
+			var percent_size = e.Graphics.MeasureString (percent_str, font);
 			RectangleF percent_rect = new RectangleF (11 + (378 - percent_size.Width) / 2, 32, 378, 18);
 			graph.DrawString ("Installing", font, Brushes.White, 10, 10);
 			graph.FillRectangle (Brushes.White, 10, 30, 380, 20);
 			graph.FillRectangle (Brushes.Black, 11f, 31f, (float)(378 * percent), 18f);
-			graph.Clip = new Region (new Rectangle (11, 31, (int)(378 * percent), 18));
+			graph.SetClip (new Rectangle (11, 31, (int)(378 * percent), 18));
 			graph.DrawString (percent_str, font, Brushes.White, percent_rect);
-			graph.Clip = new Region (new Rectangle (11 + (int)(378 * percent), 31, (int)(378 * (1.0 - percent)), 18));
+			graph.SetClip (new Rectangle (11 + (int)(378 * percent), 31, (int)(378 * (1.0 - percent)), 18));
 			graph.DrawString (percent_str, font, Brushes.Black, percent_rect);
 		}
 		

@@ -25,8 +25,12 @@ namespace Updater
 			debug = args [3] == "1";
 			forceAdmin = args [4] == "1";
 			int pid = int.Parse (args[2]);
-			var process = Process.GetProcessById (pid);
-			process.WaitForExit ();
+			try {
+				var process = Process.GetProcessById (pid);
+				process.WaitForExit ();
+			} catch (ArgumentException) {
+				// The caller has already ended
+			}
 			System.Threading.Thread.Sleep (1000);
 			wait = new ManualResetEvent (false);
 			new Thread (t1).Start ();
@@ -57,7 +61,7 @@ namespace Updater
 					var patch_file = new FileInfo(file_);
 					if (patch_file.Name == "__del" && patch_file.Directory.Parent.Name == tmp_patch_folder) {
 						// If the file is named __del, then delete all files listed in it
-						var reader = patch_file.OpenText ();
+						using var reader = patch_file.OpenText ();
 						var deleted = reader.ReadToEnd ().Split (new char[]{ '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries);
 						foreach (var file in deleted) {
 							if (!IsInsideFolder (file, Directory.GetCurrentDirectory ())) {
@@ -70,12 +74,12 @@ namespace Updater
 						reader.Close ();
 						patch_file.Delete ();
 					} else {
-						var patch_file_stream = patch_file.OpenRead ();
+						using var patch_file_stream = patch_file.OpenRead ();
 						var header = new byte[5];
 						patch_file_stream.Read (header, 0, 5);
 						var patching = new FileInfo (patch_file.FullName.Replace (patch_dir, ""));
 						if (System.Text.Encoding.UTF8.GetString(header).Equals ("PDIFF")) {
-							var stream = patching.OpenWrite ();
+							using var stream = patching.OpenWrite ();
 							var chunksize = patch_file_stream.ReadByte () | patch_file_stream.ReadByte () << 8 | patch_file_stream.ReadByte () << 16 | patch_file_stream.ReadByte () << 24;
 							var filesize = patch_file_stream.ReadByte () | patch_file_stream.ReadByte () << 8 | patch_file_stream.ReadByte () << 16 | patch_file_stream.ReadByte () << 24;
 							var chunk = new byte[chunksize];

@@ -10,7 +10,7 @@ namespace Updater.Tests
 	public class UpdaterTests
 	{
 		// Lays out a working folder with the given path/content pairs and starts Updater.exe under mono, as the calling application does.
-		static Process Run(string token, out string dir, params string[] files)
+		static Process Run(string token, bool callerEnded, out string dir, params string[] files)
 		{
 			dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName(), "work");
 			Directory.CreateDirectory(dir);
@@ -23,6 +23,8 @@ namespace Updater.Tests
 			File.WriteAllText(restart, "#!/bin/sh\ntouch restarted\n");
 			File.SetUnixFileMode(restart, UnixFileMode.UserRead | UnixFileMode.UserExecute);
 			var caller = Process.Start("sleep", "1");
+			if (callerEnded)
+				caller.WaitForExit();
 			var exe = Path.Combine(AppContext.BaseDirectory, "Updater.exe");
 			return Process.Start(new ProcessStartInfo("mono", new[] { exe, token, restart, caller.Id.ToString(), "0", "0" }) { WorkingDirectory = dir });
 		}
@@ -30,7 +32,7 @@ namespace Updater.Tests
 		[Fact]
 		public void WrongTokenDoesNotUpdate()
 		{
-			var updater = Run("x", out var dir, "a.txt", "old", "__patch/001/a.txt", "new");
+			var updater = Run("x", false, out var dir, "a.txt", "old", "__patch/001/a.txt", "new");
 			Thread.Sleep(5000);
 			Assert.Equal("old", File.ReadAllText(Path.Combine(dir, "a.txt")));
 			Assert.False(File.Exists(Path.Combine(dir, "restarted")));
@@ -40,7 +42,7 @@ namespace Updater.Tests
 		[Fact]
 		public void AppliesPatchFoldersInOrderAndRestarts()
 		{
-			var updater = Run("CraftY", out var dir, "a.txt", "old", "sub/b.txt", "old", "gone.txt", "x", "../outside.txt", "x",
+			var updater = Run("CraftY", false, out var dir, "a.txt", "old", "sub/b.txt", "old", "gone.txt", "x", "../outside.txt", "x",
 				"__patch/001/a.txt", "first", "__patch/001/sub/b.txt", "new", "__patch/001/__del", "gone.txt\n../outside.txt\n", "__patch/002/a.txt", "second");
 			Assert.True(updater.WaitForExit(60000));
 			Assert.Equal(0, updater.ExitCode);
@@ -54,7 +56,7 @@ namespace Updater.Tests
 		[Fact]
 		public void PdiffRewritesChunksAndSetsLength()
 		{
-			var updater = Run("CraftY", out var dir, "long.bin", "AAAABBBBCCCC", "short.bin", "0123456789",
+			var updater = Run("CraftY", false, out var dir, "long.bin", "AAAABBBBCCCC", "short.bin", "0123456789",
 				"__patch/001/long.bin", "PDIFF\x04\0\0\0\x0e\0\0\0\x01\0\0\0XYZW\x03\0\0\0DD",
 				"__patch/001/short.bin", "PDIFF\x04\0\0\0\x06\0\0\0\0\0\0\0abcd");
 			Assert.True(updater.WaitForExit(60000));
@@ -65,11 +67,19 @@ namespace Updater.Tests
 		[Fact]
 		public void FailedFileIsLoggedAndTheRestGoesOn()
 		{
-			var updater = Run("CraftY", out var dir, "__patch/001/missing/x.txt", "x", "__patch/001/ok.txt", "ok");
+			var updater = Run("CraftY", false, out var dir, "__patch/001/missing/x.txt", "x", "__patch/001/ok.txt", "ok");
 			Assert.True(updater.WaitForExit(60000));
 			Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(dir, "restarted")), 5000));
 			Assert.Contains("missing/x.txt", File.ReadAllText(Directory.GetFiles(dir, "*_error.txt")[0]));
 			Assert.Equal("ok", File.ReadAllText(Path.Combine(dir, "ok.txt")));
+		}
+
+		[Fact]
+		public void UpdatesWhenTheCallerHasAlreadyEnded()
+		{
+			var updater = Run("CraftY", true, out var dir, "__patch/001/a.txt", "new");
+			Assert.True(updater.WaitForExit(60000));
+			Assert.Equal("new", File.ReadAllText(Path.Combine(dir, "a.txt")));
 		}
 	}
 }
