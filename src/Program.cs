@@ -33,7 +33,7 @@ namespace Updater
 			}
 			System.Threading.Thread.Sleep (1000);
 			wait = new ManualResetEvent (false);
-			new Thread (t1).Start ();
+			new Thread (ApplyPatches).Start ();
 			Application.EnableVisualStyles();
 			Application.SetCompatibleTextRenderingDefault(false);
 			Application.Run(new MainForm());
@@ -45,7 +45,7 @@ namespace Updater
 			return full.StartsWith (root, StringComparison.OrdinalIgnoreCase);
 		}
 		
-		private static void t1() {
+		private static void ApplyPatches() {
 			wait.WaitOne ();
 			var dirs = Directory.GetDirectories (tmp_patch_folder);
 			Array.Sort (dirs);
