@@ -57,8 +57,8 @@ namespace Updater
 					size_total += new FileInfo (file).Length;
 				} catch {
 				}
-				foreach (var file_ in files) try {
-					var patch_file = new FileInfo(file_);
+				foreach (var patch_path in files) try {
+					var patch_file = new FileInfo(patch_path);
 					if (patch_file.Name == "__del" && patch_file.Directory.Parent.Name == tmp_patch_folder) {
 						// If the file is named __del, then delete all files listed in it
 						using var reader = patch_file.OpenText ();
