@@ -31,7 +31,7 @@ namespace Updater
 			} catch (ArgumentException) {
 				// The caller has already ended
 			}
-			System.Threading.Thread.Sleep (1000);
+			Thread.Sleep (1000);
 			wait = new ManualResetEvent (false);
 			new Thread (ApplyPatches).Start ();
 			Application.EnableVisualStyles();
@@ -110,7 +110,7 @@ namespace Updater
 					File.AppendAllText(error_log, "["+DateTime.Now.ToString()+"] "+e+"\n\n");
 				}
 			}
-			System.Threading.Thread.Sleep (1000);
+			Thread.Sleep (1000);
 			var startInfo = new ProcessStartInfo (returnExecutable);
 			if (forceAdmin) {
 				startInfo.Verb = "runas";
